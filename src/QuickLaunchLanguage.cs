@@ -212,7 +212,7 @@ namespace QuickLaunchSidebarPanel {
             context_displaylist = "List";
             context_displayicons = "Small Icons";
             context_displaysymbols = "Large Icons";
-            context_displaytiles = "Large Icons";
+            context_displaytiles = "Tiles";
             context_displaythumb = "Thumbnails";
             context_open = "Open";
             context_root = "Add to root folders";

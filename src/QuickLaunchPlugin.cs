@@ -527,8 +527,8 @@ public class QuickLaunchPlugin :
 			DateTime now = DateTime.UtcNow;
 
 			try{
-			totalNumberOfItems += elements.Length;
-			for (int i = 0; i < elements.Length; i++){
+			totalNumberOfItems += elements.Length - folderStartIndex;
+			for (int i = folderStartIndex; i < elements.Length; i++){
 				// OR-ing a flag back in leaves the attributes unchanged only when that flag is
 				// already set, so this tests for Hidden or System. Such entries are never counted,
 				// laid out or rendered, here or in the loops below.
@@ -536,9 +536,9 @@ public class QuickLaunchPlugin :
 					totalNumberOfItems--;
 				}
 			}
-			// folderStartIndex is a raw index into elements, which also holds hidden entries. For
-			// example, 30 entries with 2 hidden and a start of 10 leave 18.
-			totalNumberOfItems -= folderStartIndex;
+			// folderStartIndex is a raw index into elements, which also holds hidden entries, so
+			// only the visible entries from it on are counted. For example, 30 entries with 2
+			// hidden before a start of 10 leave 20.
 
 
 			int maxHeight = 200;
@@ -1434,8 +1434,8 @@ public class QuickLaunchPlugin :
 
 			public uint IsDirty()
 			{
-				//return 0 because there is no changes
-				if(!isDirty)
+				//return S_OK (0) when changed since the last save, else S_FALSE (1)
+				if(isDirty)
 					return 0;
 				else
 					return 1;
@@ -1515,10 +1515,10 @@ public class QuickLaunchPlugin :
 									dir = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
 								}
 								rootDirs[i] = dir;
-								// rootDir is compared here before its trailing backslash is added.
+								// rootDir was saved with its trailing backslash, the entries as given.
 								// The last matching entry wins; if none matches, rootIdx keeps its
 								// earlier value.
-								if (rootDirs[i].ToString().Equals(rootDir)){
+								if (rootDirs[i].ToString().Equals(rootDir) || (rootDirs[i] + "\\").Equals(rootDir)){
 									rootIdx = i;
 								}
 							}
