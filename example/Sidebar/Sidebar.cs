@@ -2,6 +2,7 @@
 // creates QuickLaunchPlugin, keeps its settings in a file, lists its content items and hands
 // clicks, menus, commands and the settings page to it.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -245,38 +246,48 @@ namespace Sidebar {
 		}
 
 		/// <summary>
-		/// Asks for the entries of a menu made with user32, shows them and hands the chosen one
-		/// back as an INVOKECOMMANDINFO whose verb is its id less idCmdFirst.
+		/// Asks for the entries of a menu made with user32 and reads them back; each entry's Tag is
+		/// its verb, its id less idCmdFirst. A separator reads "-".
 		/// </summary>
-		private void ShowMenu(IContextMenu handler, Control control, Point at){
+		public static List<MenuItem> QueryMenu(IContextMenu handler){
 			const int idCmdFirst = 1;
+			List<MenuItem> entries = new List<MenuItem>();
 			IntPtr hMenu = CreatePopupMenu();
-			ContextMenu menu = new ContextMenu();
 			try{
 				handler.QueryContextMenu((uint) hMenu.ToInt64(), 0, idCmdFirst, 0x7FFF, 0);
 				for (int i = 0; i < GetMenuItemCount(hMenu); i++){
 					uint state = GetMenuState(hMenu, (uint) i, MF_BYPOSITION);
-					if ((state & MF_SEPARATOR) != 0){
-						menu.MenuItems.Add("-");
-						continue;
-					}
 					StringBuilder text = new StringBuilder(256);
 					GetMenuString(hMenu, (uint) i, text, text.Capacity, MF_BYPOSITION);
-					int verb = (int) GetMenuItemID(hMenu, i) - idCmdFirst;
-					MenuItem entry = menu.MenuItems.Add(text.ToString(), delegate { Call(delegate { Invoke(handler, verb); }); });
+					MenuItem entry = new MenuItem((state & MF_SEPARATOR) != 0 ? "-" : text.ToString());
 					entry.Enabled = (state & MF_GRAYED) == 0;
 					entry.Checked = (state & MF_CHECKED) != 0;
 					entry.DefaultItem = (state & MFS_DEFAULT) != 0;
+					entry.Tag = (int) GetMenuItemID(hMenu, i) - idCmdFirst;
+					entries.Add(entry);
 				}
 			}finally{
 				DestroyMenu(hMenu);
+			}
+			return entries;
+		}
+
+		private void ShowMenu(IContextMenu handler, Control control, Point at){
+			ContextMenu menu = new ContextMenu();
+			foreach (MenuItem entry in QueryMenu(handler)){
+				int verb = (int) entry.Tag;
+				entry.Click += delegate { Call(delegate { InvokeCommand(handler, verb); }); };
+				menu.MenuItems.Add(entry);
 			}
 			if (menu.MenuItems.Count > 0){
 				menu.Show(control, at);
 			}
 		}
 
-		private static void Invoke(IContextMenu handler, int verb){
+		/// <summary>
+		/// Hands the chosen entry to the handler as an INVOKECOMMANDINFO.
+		/// </summary>
+		public static void InvokeCommand(IContextMenu handler, int verb){
 			ShellExt.INVOKECOMMANDINFO info = new ShellExt.INVOKECOMMANDINFO();
 			info.cbSize = Marshal.SizeOf(info);
 			info.verb = verb;

@@ -2,33 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Windows.Forms;
 using GoogleDesktopDisplayLib;
 using QuickLaunchSidebarPanel;
+using Sidebar;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace QuickLaunchSidebarPanel.Tests {
 	/// <summary>
-	/// Does the sidebar's part for the tests, as the example host does: a site, the window size,
-	/// menus made with the user32 stand-in, INVOKECOMMANDINFO, and answers to the plug-in's dialogs.
+	/// Does the sidebar's part for the tests, through the example host where it has the code: a site,
+	/// the window size, the menus, and answers to the plug-in's dialogs.
 	/// </summary>
 	public class Host : IGoogleDesktopDisplaySite {
 		public GoogleDesktopDisplayTileDisplayState display_state { get; set; } = GoogleDesktopDisplayTileDisplayState.GoogleDesktopDisplayTileDisplayState1Wide;
-
-		[DllImport("user32.dll")]
-		private static extern IntPtr CreatePopupMenu();
-		[DllImport("user32.dll")]
-		private static extern bool DestroyMenu(IntPtr hMenu);
-		[DllImport("user32.dll")]
-		private static extern int GetMenuItemCount(IntPtr hMenu);
-		[DllImport("user32.dll")]
-		private static extern uint GetMenuState(IntPtr hMenu, uint uId, uint uFlags);
-		[DllImport("user32.dll", CharSet = CharSet.Auto)]
-		private static extern int GetMenuString(IntPtr hMenu, uint uIDItem, StringBuilder lpString, int nMaxCount, uint uFlag);
 
 		/// <summary>A new folder holding the given files; names ending in / are folders.</summary>
 		public static string Folder(params string[] entries){
@@ -69,22 +57,9 @@ namespace QuickLaunchSidebarPanel.Tests {
 			return Items(plugin).First(i => i.tooltip == nameOrSnippet || i.snippet == nameOrSnippet);
 		}
 
-		/// <summary>The menu's entries as "text" or "text (grayed)", "text (checked)"; "-" for a separator.</summary>
+		/// <summary>The menu's entries as the example host reads them: "text", "text (grayed)", "text (checked)" or "-".</summary>
 		public static List<string> Menu(IContextMenu handler){
-			IntPtr hMenu = CreatePopupMenu();
-			try{
-				handler.QueryContextMenu((uint) hMenu.ToInt64(), 0, 1, 0x7FFF, 0);
-				List<string> entries = new List<string>();
-				for (uint i = 0; i < GetMenuItemCount(hMenu); i++){
-					uint state = GetMenuState(hMenu, i, 0x400);
-					StringBuilder text = new StringBuilder(256);
-					GetMenuString(hMenu, i, text, 256, 0x400);
-					entries.Add((state & 0x800) != 0 ? "-" : text + ((state & 1) != 0 ? " (grayed)" : "") + ((state & 8) != 0 ? " (checked)" : ""));
-				}
-				return entries;
-			}finally{
-				DestroyMenu(hMenu);
-			}
+			return SidebarForm.QueryMenu(handler).Select(e => e.Text + (e.Enabled ? "" : " (grayed)") + (e.Checked ? " (checked)" : "")).ToList();
 		}
 
 		/// <summary>What a click on the item shows: OnDetailsView's control, or null.</summary>
@@ -103,16 +78,7 @@ namespace QuickLaunchSidebarPanel.Tests {
 		}
 
 		public static void Invoke(IContextMenu handler, int verb){
-			ShellExt.INVOKECOMMANDINFO info = new ShellExt.INVOKECOMMANDINFO();
-			info.cbSize = Marshal.SizeOf(info);
-			info.verb = verb;
-			IntPtr pici = Marshal.AllocHGlobal(info.cbSize);
-			try{
-				Marshal.StructureToPtr(info, pici, false);
-				handler.InvokeCommand(pici);
-			}finally{
-				Marshal.FreeHGlobal(pici);
-			}
+			SidebarForm.InvokeCommand(handler, verb);
 		}
 
 		/// <summary>Runs action; each dialog that it opens is handed to answer, as a user would answer it.</summary>
