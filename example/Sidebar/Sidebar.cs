@@ -44,15 +44,9 @@ namespace Sidebar {
 			}
 		}
 
-		public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition){
-			long position = stream.Seek(dlibMove, (SeekOrigin) dwOrigin);
-			if (plibNewPosition != IntPtr.Zero){
-				Marshal.WriteInt64(plibNewPosition, position);
-			}
-		}
-
-		public void SetSize(long libNewSize){ stream.SetLength(libNewSize); }
-		public void Commit(int grfCommitFlags){ stream.Flush(); }
+		public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition){ throw new NotSupportedException(); }
+		public void SetSize(long libNewSize){ throw new NotSupportedException(); }
+		public void Commit(int grfCommitFlags){ throw new NotSupportedException(); }
 		public void CopyTo(UCOMIStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten){ throw new NotSupportedException(); }
 		public void Revert(){ throw new NotSupportedException(); }
 		public void LockRegion(long libOffset, long cb, int dwLockType){ throw new NotSupportedException(); }
