@@ -209,9 +209,9 @@ namespace QuickLaunchSidebarPanel
                     }
                 }
 
-                // DirectoryName is null for a root path such as a drive, so new_dir can be empty
-                // only if the directory branch produced an empty name.
-                if (new_dir.Length > 0)
+                // DirectoryName is null for a root path such as a drive that is neither a folder
+                // nor a file (no media), and then the panel stays where it is.
+                if (!String.IsNullOrEmpty(new_dir))
                 {
                     Log.Debug("Changing directory ...");
                     dsp.refreshDir(new_dir, idx);
@@ -253,8 +253,11 @@ namespace QuickLaunchSidebarPanel
 				// caller until the script closes its output.
 				this.processOutput = p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
+				p.Dispose();
 			}else{
-				Process.Start(filename);
+				Process launched = Process.Start(filename);
+				if (launched != null)
+					launched.Dispose();
 			}
 		}
 
@@ -454,9 +457,11 @@ namespace QuickLaunchSidebarPanel
                                 // default value names a class key, and that key's default value is
                                 // the description. A missing key throws, which is logged, and the
                                 // tile then shows only the heading and a trailing line break.
-                                RegistryKey fileKey = Registry.ClassesRoot.OpenSubKey(fi.Extension);
-                                fileKey = Registry.ClassesRoot.OpenSubKey(fileKey.GetValue("").ToString());
-                                detail += fileKey.GetValue("").ToString();
+                                using (RegistryKey extensionKey = Registry.ClassesRoot.OpenSubKey(fi.Extension))
+                                using (RegistryKey fileKey = Registry.ClassesRoot.OpenSubKey(extensionKey.GetValue("").ToString()))
+                                {
+                                    detail += fileKey.GetValue("").ToString();
+                                }
 
                                 detail += "\n";
                                 detail += Win32.formatSize(fi.Length);
@@ -478,28 +483,36 @@ namespace QuickLaunchSidebarPanel
                             drawing.DrawRectangle(Pens.LightGray, bounds.left + 1, bounds.top, (bounds.right - bounds.left) - 2, (bounds.bottom - bounds.top));
 
                             // The whole image file is loaded on every repaint of this row.
-                            Bitmap iconImage = new Bitmap(source);
-                            double targetAR = 1.3333333333333333;
-                            double sourceAR = 1.0*iconImage.Width/iconImage.Height;
-                            double scale = 1.0;
-                            if (sourceAR > targetAR)
+                            try
                             {
-                                scale = (1.0 * (bounds.right - bounds.left) - 4) / iconImage.Width;
+                                Bitmap iconImage = new Bitmap(source);
+                                double targetAR = 1.3333333333333333;
+                                double sourceAR = 1.0*iconImage.Width/iconImage.Height;
+                                double scale = 1.0;
+                                if (sourceAR > targetAR)
+                                {
+                                    scale = (1.0 * (bounds.right - bounds.left) - 4) / iconImage.Width;
+                                }
+                                else
+                                {
+                                    scale = (1.0 * (bounds.bottom - bounds.top) - 4) / iconImage.Height;
+                                }
+
+                                int w1 = (int)(.5 + iconImage.Width * scale);
+                                int h1 = (int)(.5 + iconImage.Height * scale);
+
+                                int x1 = ((bounds.right - bounds.left) - 4) / 2 - w1 / 2;
+                                int y1 = ((bounds.bottom - bounds.top) - 4) / 2 - h1 / 2;
+
+                                Rect = new RectangleF(bounds.left + x1+2, bounds.top + y1+2, w1,h1);
+                                drawing.DrawImage(iconImage, Rect);
+                                iconImage.Dispose();
                             }
-                            else
+                            catch (Exception ex)
                             {
-                                scale = (1.0 * (bounds.bottom - bounds.top) - 4) / iconImage.Height;
+                                // A file that can't be read as an image leaves the thumbnail empty.
+                                Log.Error(ex.Message);
                             }
-
-                            int w1 = (int)(.5 + iconImage.Width * scale);
-                            int h1 = (int)(.5 + iconImage.Height * scale);
-
-                            int x1 = ((bounds.right - bounds.left) - 4) / 2 - w1 / 2;
-                            int y1 = ((bounds.bottom - bounds.top) - 4) / 2 - h1 / 2;
-
-                            Rect = new RectangleF(bounds.left + x1+2, bounds.top + y1+2, w1,h1);
-                            drawing.DrawImage(iconImage, Rect);
-                            iconImage.Dispose();
 
                             Rect = new RectangleF(bounds.left + 3, bounds.top + 3, bounds.right - bounds.left - 3, bounds.bottom - bounds.top - 3);
 
@@ -745,7 +758,7 @@ namespace QuickLaunchSidebarPanel
 						  name = fi.Name;
 						  // For files, the extension is left out of the editable name and appended
 						  // again on rename, so it cannot be changed from this dialog.
-						  name = name.Replace(fi.Extension,"");
+						  name = name.Substring(0, name.Length - fi.Extension.Length);
 						  }
 						  
 						  InputBox ibox = new InputBox(dsp.getPluginName(), "Rename to:", name);
@@ -825,6 +838,8 @@ namespace QuickLaunchSidebarPanel
 
             pic.Height = panel.Height;
             pic.Width = panel.Width;
+            if (pic.Image != null)
+                pic.Image.Dispose();
             pic.Image = imgNew;
             pic.SizeMode = PictureBoxSizeMode.CenterImage;
         }

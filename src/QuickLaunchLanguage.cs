@@ -88,10 +88,12 @@ namespace QuickLaunchSidebarPanel {
                 // If either registry key or value is missing, OpenSubKey or GetValue returns null
                 // and the next call throws. The catch below turns that into the English fallback.
                 string installDir = key.GetValue("InstallPath").ToString();
+                key.Close();
 
                 //get the language from the resource dll filename
                 key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Google\\Google Desktop");
                 string resinfo = key.GetValue("ResourceDLL").ToString();
+                key.Close();
                 // The language tag is the text between the last underscore and the last dot of the
                 // resource DLL name. A name with no dot makes LastIndexOf return -1, Substring
                 // throws, and the catch falls back to English.

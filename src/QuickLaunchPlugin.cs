@@ -304,7 +304,9 @@ public class QuickLaunchPlugin :
 									Utility.IO.Filesystem.CopyDirectory(quelle,dest,true);
 									((System.IO.DirectoryInfo) sOrig).Delete(true);
 								}else if (sOrig is System.IO.FileInfo){
-									System.IO.File.Move(quelle,dest);
+									// Like a copy, a moved file replaces one of its name.
+									System.IO.File.Copy(quelle,dest,true);
+									sOrig.Delete();
 								}
 								contextObject = null;
 								contextOperation = opOpen;
@@ -571,8 +573,8 @@ public class QuickLaunchPlugin :
 					itemsInRow = (int)Math.Floor ((double) (window_width / iconWidth));
 					maxRows = (int)Math.Floor ((double) (maxHeight / iconHeight));
 					maxItems = maxRows * itemsInRow;
-					numberDisplayable = maxItems;
 					maxItems = maxItems > 0 ? maxItems : 1;
+					numberDisplayable = maxItems;
 					xPos = 0;
 					yPos = 0;
 					break;
@@ -1295,6 +1297,7 @@ public class QuickLaunchPlugin :
 					Guid guid = new Guid( guidForIDataObject );
 					Marshal.QueryInterface(dataObjPointer, ref guid, out dataObjectPtr);
 					Marshal.Release(dataObjectPtr);
+					Marshal.Release(dataObjPointer);
 
 					acceptDrop = true;
 					// XXX 1: DRAG &  DROP: AUFFANGEN NUR VON FILE UND FOLDER
@@ -1365,6 +1368,7 @@ public class QuickLaunchPlugin :
 				Guid guid = new Guid( guidForIDataObject );
 				Marshal.QueryInterface(dataObjPointer, ref guid, out dataObjectPtr);
 				Marshal.Release(dataObjectPtr);
+				Marshal.Release(dataObjPointer);
 
 				string [] strArray = (string []) drg.GetData(DataFormats.FileDrop);
 				Log.Debug("Received: "+strArray.Length+" Items");
@@ -1379,12 +1383,14 @@ public class QuickLaunchPlugin :
 						// and a copy overwrites the target.
 						if (!(File.Exists (dest) ) || MessageBox.Show(string.Format(lang.item_fileexists,fi.Name),this.getPluginName(),MessageBoxButtons.YesNo) != DialogResult.No){
 							// An effect of 1 copies and 2 moves. Any key state other than the two
-							// tested ones copies.
+							// tested ones copies. A move copies and deletes, so that it overwrites
+							// the target as a copy does.
 							if (pdwEffect == 1){
 								File.Copy(s,dest,true);
 							}
 							if (pdwEffect == 2){
-								File.Move(s,dest);
+								File.Copy(s,dest,true);
+								File.Delete(s);
 							}
 						}
 					}else{

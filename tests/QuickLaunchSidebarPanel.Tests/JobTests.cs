@@ -149,7 +149,7 @@ namespace QuickLaunchSidebarPanel.Tests {
 
 		[Fact]
 		public void ItemMenuRunsItsCommands(){
-			string root = Host.Folder("dir/", "dir/x.txt", "gone.txt", "trash.txt", "old.txt");
+			string root = Host.Folder("dir/", "dir/x.txt", "gone.txt", "trash.txt", "old.txt", "plain");
 			string trash = Host.Folder();
 			Host.Script(Path.Combine(root, "run.cmd"), "echo ran > " + Path.Combine(root, "ran.txt"));
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", trash);
@@ -167,7 +167,10 @@ namespace QuickLaunchSidebarPanel.Tests {
 			Assert.False(File.Exists(Path.Combine(root, "gone.txt")));
 			Host.Answering(d => { d.Controls.OfType<TextBox>().Single().Text = "new"; d.DialogResult = DialogResult.OK; },
 				() => Host.Invoke(Host.Item(plugin, "old.txt"), verbRename));
-			Assert.Equal(new[] { "dir", "new.txt", "ran.txt", "run.cmd" }, Host.Names(plugin));
+			// A name with no extension is offered whole.
+			Host.Answering(d => { d.Controls.OfType<TextBox>().Single().Text += "2"; d.DialogResult = DialogResult.OK; },
+				() => Host.Invoke(Host.Item(plugin, "plain"), verbRename));
+			Assert.Equal(new[] { "dir", "new.txt", "plain2", "ran.txt", "run.cmd" }, Host.Names(plugin));
 
 			Host.Invoke(Host.Item(plugin, "dir"), verbRoot);
 			Assert.Equal(new object[] { root, Path.Combine(root, "dir") }, plugin.get_rootDirs());

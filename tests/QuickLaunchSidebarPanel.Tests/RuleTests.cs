@@ -117,6 +117,17 @@ namespace QuickLaunchSidebarPanel.Tests {
 			Host.Invoke(Host.Item(plugin, "t.txt"), 4);
 			Assert.True(File.Exists(Path.Combine(root, "a", "f.txt")));
 			Assert.Equal(new[] { "d", "f.txt", "t.txt" }, Host.Names(plugin));
+
+			// A cut file replaces one of its name, as a copied one does.
+			File.WriteAllText(Path.Combine(root, "a", "f.txt"), "moved");
+			Host.Item(plugin, "PARENT").OpenItem();
+			Host.Details(Host.Item(plugin, "a"));
+			Host.Invoke(Host.Item(plugin, "f.txt"), 2);
+			Host.Item(plugin, "PARENT").OpenItem();
+			Host.Details(Host.Item(plugin, "b"));
+			Host.Invoke(Host.Item(plugin, "t.txt"), 4);
+			Assert.False(File.Exists(Path.Combine(root, "a", "f.txt")));
+			Assert.Equal("moved", File.ReadAllText(Path.Combine(root, "b", "f.txt")));
 		}
 
 		[Fact]
