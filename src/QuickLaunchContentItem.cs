@@ -485,28 +485,28 @@ namespace QuickLaunchSidebarPanel
                             // The whole image file is loaded on every repaint of this row.
                             try
                             {
-                                Bitmap iconImage = new Bitmap(source);
-                                double targetAR = 1.3333333333333333;
-                                double sourceAR = 1.0*iconImage.Width/iconImage.Height;
-                                double scale = 1.0;
-                                if (sourceAR > targetAR)
-                                {
-                                    scale = (1.0 * (bounds.right - bounds.left) - 4) / iconImage.Width;
-                                }
-                                else
-                                {
-                                    scale = (1.0 * (bounds.bottom - bounds.top) - 4) / iconImage.Height;
-                                }
+                            Bitmap iconImage = new Bitmap(source);
+                            double targetAR = 1.3333333333333333;
+                            double sourceAR = 1.0*iconImage.Width/iconImage.Height;
+                            double scale = 1.0;
+                            if (sourceAR > targetAR)
+                            {
+                                scale = (1.0 * (bounds.right - bounds.left) - 4) / iconImage.Width;
+                            }
+                            else
+                            {
+                                scale = (1.0 * (bounds.bottom - bounds.top) - 4) / iconImage.Height;
+                            }
 
-                                int w1 = (int)(.5 + iconImage.Width * scale);
-                                int h1 = (int)(.5 + iconImage.Height * scale);
+                            int w1 = (int)(.5 + iconImage.Width * scale);
+                            int h1 = (int)(.5 + iconImage.Height * scale);
 
-                                int x1 = ((bounds.right - bounds.left) - 4) / 2 - w1 / 2;
-                                int y1 = ((bounds.bottom - bounds.top) - 4) / 2 - h1 / 2;
+                            int x1 = ((bounds.right - bounds.left) - 4) / 2 - w1 / 2;
+                            int y1 = ((bounds.bottom - bounds.top) - 4) / 2 - h1 / 2;
 
-                                Rect = new RectangleF(bounds.left + x1+2, bounds.top + y1+2, w1,h1);
-                                drawing.DrawImage(iconImage, Rect);
-                                iconImage.Dispose();
+                            Rect = new RectangleF(bounds.left + x1+2, bounds.top + y1+2, w1,h1);
+                            drawing.DrawImage(iconImage, Rect);
+                            iconImage.Dispose();
                             }
                             catch (Exception ex)
                             {
