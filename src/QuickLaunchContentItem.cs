@@ -326,7 +326,7 @@ namespace QuickLaunchSidebarPanel
                 {
                     default:
                         break;
-                    case 0:
+                    case QuickLaunchPlugin.displayList:
                         //Icons
                         x_offset = dsp.get_iconOnLeft() ? bounds.left : bounds.right - 16;
                         int text_offset = dsp.get_iconOnLeft() ? bounds.left + 16 : bounds.left;
@@ -360,7 +360,7 @@ namespace QuickLaunchSidebarPanel
                         brush = Brushes.Black;
                         drawing.DrawString(heading, font, brush, Rect);
                         break;
-                    case 1:
+                    case QuickLaunchPlugin.displayIcons:
                         //Big Icons
                         if (image != null)
                         {
@@ -384,7 +384,7 @@ namespace QuickLaunchSidebarPanel
                             }
                         }
                         break;
-                    case 2:
+                    case QuickLaunchPlugin.displaySymbols:
                         //Larger Icon Mode
                         if (image != null)
                         {
@@ -412,7 +412,7 @@ namespace QuickLaunchSidebarPanel
                             }
                         }
                         break;
-                    case 3:
+                    case QuickLaunchPlugin.displayTiles:
                         //Detailed Tiles View
                         x_offset = dsp.get_iconOnLeft() ? bounds.left : bounds.right - 32;
                         if (image != null)
@@ -476,7 +476,7 @@ namespace QuickLaunchSidebarPanel
                         font.Dispose();
 
                         break;
-                    case 4:
+                    case QuickLaunchPlugin.displayThumb:
                         //Thumbnail View
                         if (dsp.knownGraphicsFile((new FileInfo(source)).Extension))
                         {
@@ -592,15 +592,15 @@ namespace QuickLaunchSidebarPanel
             {
                 switch (dsp.get_displayStyle())
                 {
-                    case 0:
+                    case QuickLaunchPlugin.displayList:
                         return 20;
-                    case 1:
+                    case QuickLaunchPlugin.displayIcons:
                         return 20;
-                    case 2:
+                    case QuickLaunchPlugin.displaySymbols:
                         return 38;
-                    case 3:
+                    case QuickLaunchPlugin.displayTiles:
                         return 42;
-                    case 4:
+                    case QuickLaunchPlugin.displayThumb:
                         return (int)(dsp.window_width / 1.33333333);
                     default:
                         return 20;
