@@ -685,31 +685,31 @@ namespace QuickLaunchSidebarPanel
             QuickLaunchPlugin dsp = open_command as QuickLaunchPlugin;
             switch (ici.verb)
             {
-                case 0:	OpenItem();
+                case QuickLaunchPlugin.opOpen:	OpenItem();
 					break;
-                case 1: if(dsp!=null){
+                case QuickLaunchPlugin.opNewRoot: if(dsp!=null){
                             dsp.addRootDir(source);
                         }
 					break;
-                case 2: if (dsp != null)
+                case QuickLaunchPlugin.opCut: if (dsp != null)
                 {
-                    // The codes 2, 3 and 4 passed to contextSetObject are the cut, copy and paste
-                    // verbs, so the plugin can tell which operation is pending.
-                    dsp.contextSetObject(this, 2);
+                    // The verb is passed on to contextSetObject, so the plugin can tell which
+                    // operation is pending.
+                    dsp.contextSetObject(this, QuickLaunchPlugin.opCut);
                 }
 					break;
-                case 3: if (dsp != null)
+                case QuickLaunchPlugin.opCopy: if (dsp != null)
                 {
-                    dsp.contextSetObject(this, 3);
+                    dsp.contextSetObject(this, QuickLaunchPlugin.opCopy);
                 }
 					break;
-                case 4: if (dsp != null)
+                case QuickLaunchPlugin.opPaste: if (dsp != null)
                 {
-                    dsp.contextSetObject(this, 4);
+                    dsp.contextSetObject(this, QuickLaunchPlugin.opPaste);
                 }
 					break;
                 // Only Yes acts. No and Cancel both leave the item untouched.
-                case 5: { DialogResult doit = MessageBox.Show(String.Format(dsp.lang.item_recycle, source), dsp.getPluginName(), MessageBoxButtons.YesNoCancel);
+                case QuickLaunchPlugin.opRecycle: { DialogResult doit = MessageBox.Show(String.Format(dsp.lang.item_recycle, source), dsp.getPluginName(), MessageBoxButtons.YesNoCancel);
                           if (doit == DialogResult.Yes)
                           {
                               Win32.SHFILEOPSTRUCT lpFileOp = new Win32.SHFILEOPSTRUCT();
@@ -731,7 +731,7 @@ namespace QuickLaunchSidebarPanel
                 // This removes the item for good, without the Recycle Bin. A directory is deleted
                 // with all its contents. If the path is neither a folder nor a file, nothing is
                 // removed, but the listing is still refreshed.
-                case 6: { DialogResult doit = MessageBox.Show(String.Format(dsp.lang.item_delete, source), dsp.getPluginName(), MessageBoxButtons.YesNoCancel);
+                case QuickLaunchPlugin.opDelete: { DialogResult doit = MessageBox.Show(String.Format(dsp.lang.item_delete, source), dsp.getPluginName(), MessageBoxButtons.YesNoCancel);
 						  DirectoryInfo d = new DirectoryInfo(source);
 						  if (doit == DialogResult.Yes)
 						  {
@@ -747,7 +747,7 @@ namespace QuickLaunchSidebarPanel
 						  }
 						} 
 					break;
-                case 7: { String name = "";
+                case QuickLaunchPlugin.opRename: { String name = "";
 
 						  FileSystemInfo fi = new DirectoryInfo(source);
 						  if (fi.Exists)
@@ -779,7 +779,7 @@ namespace QuickLaunchSidebarPanel
                           dsp.refreshDir();
 						} 
 					break;
-                case 8: {
+                case QuickLaunchPlugin.opProperty: {
                             Win32.SHELLEXECUTEINFO sei = new Win32.SHELLEXECUTEINFO();
                             // ShellExecuteEx requires cbSize to hold the marshalled size of the
                             // structure.
