@@ -69,7 +69,7 @@ public class QuickLaunchPlugin :
 			private int contextOperation;
 			private object contextObject;
 
-			private int displayStyle = (int)displayList;
+			private int displayStyle = displayList;
 			private int folderStartIndex = 0;
 			private int currentItem = 0;
 			private int itemsInRow = 0;
@@ -130,8 +130,8 @@ public class QuickLaunchPlugin :
 				rootDirs = new object[1];
 				rootDirs[0] = rootDir;
 				dirViews = new int[1];
-				dirViews[0] = (int) displayIcons;
-				displayStyle = (int) displayIcons;
+				dirViews[0] = displayIcons;
+				displayStyle = displayIcons;
 				contextObject = null;
 				contextOperation = opOpen;
 				knownTextExtensions = ".txt;.log;.cfg;";
@@ -570,8 +570,8 @@ public class QuickLaunchPlugin :
 				case displaySymbols:
 					iconHeight = 38;
 					iconWidth = 38;
-					itemsInRow = (int)Math.Floor ((double) (window_width / iconWidth));
-					maxRows = (int)Math.Floor ((double) (maxHeight / iconHeight));
+					itemsInRow = window_width / iconWidth;
+					maxRows = maxHeight / iconHeight;
 					maxItems = maxRows * itemsInRow;
 					maxItems = maxItems > 0 ? maxItems : 1;
 					numberDisplayable = maxItems;
@@ -581,8 +581,8 @@ public class QuickLaunchPlugin :
 				case displayIcons:
 					iconHeight = 22;
 					iconWidth = 22;
-					itemsInRow = (int)Math.Floor ((double) (window_width / iconWidth));
-					maxRows = (int)Math.Floor ((double) (maxHeight / iconHeight));
+					itemsInRow = window_width / iconWidth;
+					maxRows = maxHeight / iconHeight;
 					maxItems = maxRows * itemsInRow;
 					maxItems = maxItems > 0 ? maxItems : 1;
 					numberDisplayable = maxItems;
@@ -593,7 +593,7 @@ public class QuickLaunchPlugin :
 					itemsInRow = 1;
 					iconHeight = 42;
 					iconWidth = window_width;
-					maxRows = (int)Math.Floor ((double) (maxHeight / iconHeight));
+					maxRows = maxHeight / iconHeight;
 					maxItems = maxRows * itemsInRow;
 					maxItems = maxItems > 0 ? maxItems : 1;
 					numberDisplayable = maxItems;
@@ -604,7 +604,7 @@ public class QuickLaunchPlugin :
 					itemsInRow = 1;
 					iconHeight = 20;
 					iconWidth = window_width;
-					maxRows = (int)Math.Floor ((double) (maxHeight / iconHeight));
+					maxRows = maxHeight / iconHeight;
 					maxItems = maxRows * itemsInRow;
 					maxItems = maxItems > 0 ? maxItems : 1;
 					numberDisplayable = maxItems;
@@ -613,9 +613,9 @@ public class QuickLaunchPlugin :
 					break;
 				case displayThumb:
 					itemsInRow = 1;
-					iconHeight = (int) ((double) window_width / 1.33333333333);
+					iconHeight = (int) (window_width / 1.33333333333);
 					iconWidth = window_width;
-					maxRows = (int)Math.Floor ((double) (maxHeight / iconHeight));
+					maxRows = maxHeight / iconHeight;
 					maxItems = maxRows * itemsInRow;
 					maxItems = maxItems > 0 ? maxItems : 1;
 					numberDisplayable = maxItems;
@@ -866,22 +866,22 @@ public class QuickLaunchPlugin :
 					helper.flags = itemFlags;
 					// XXX 4.2 ICONS: BILD ---------------------------
 					if ( elements[i] is DirectoryInfo){
-						helper.heading = ((System.IO.DirectoryInfo) elements[i]).Name;
-						helper.tooltip = ((System.IO.DirectoryInfo) elements[i]).Name;
+						helper.heading = elements[i].Name;
+						helper.tooltip = elements[i].Name;
 						helper.image = null;
 					}
 
 					if ( elements[i] is FileInfo){
-						if (((System.IO.FileInfo) elements[i]).Name.StartsWith(".")){
-							helper.heading = ((System.IO.FileInfo) elements[i]).Name;
-						}else if (((System.IO.FileInfo) elements[i]).Extension.Length > 0)	{
+						if (elements[i].Name.StartsWith(".")){
+							helper.heading = elements[i].Name;
+						}else if (elements[i].Extension.Length > 0)	{
 							// The heading drops the extension, so "notepad.lnk" shows as
 							// "notepad". Names starting with a dot are shown whole.
-							helper.heading = ((System.IO.FileInfo) elements[i]).Name.Replace(((System.IO.FileInfo) elements[i]).Extension,"");
+							helper.heading = elements[i].Name.Replace(elements[i].Extension,"");
 						}else{
-							helper.heading = ((System.IO.FileInfo) elements[i]).Name;
+							helper.heading = elements[i].Name;
 						}
-						helper.tooltip = ((System.IO.FileInfo) elements[i]).Name;
+						helper.tooltip = elements[i].Name;
 						helper.image = null;
 					}
 					helper.layout = contentLayout;
@@ -969,13 +969,13 @@ public class QuickLaunchPlugin :
 					bool FULL_ROW_ONLY = false;
 					switch(displayStyle)
 					{
-						case (int)displayList:
+						case displayList:
 							FULL_ROW_ONLY = true;
 							break;
-						case (int)displayTiles:
+						case displayTiles:
 							FULL_ROW_ONLY = true;
 							break;
-						case (int)displayThumb:
+						case displayThumb:
 							FULL_ROW_ONLY = true;
 							break;
 					}
@@ -1070,7 +1070,7 @@ public class QuickLaunchPlugin :
 					if (forceSmall){
 						flag = 5;
 					}
-					IntPtr iList = Win32.SHGetFileInfo(location,0,ref shfi,(uint)Marshal.SizeOf(shfi),(uint) (0x100|flag));
+					IntPtr iList = Win32.SHGetFileInfo(location,0,ref shfi,(uint)Marshal.SizeOf(shfi),0x100|flag);
 					result = System.Drawing.Bitmap.FromHicon(shfi.hIcon);
 					Win32.DestroyIcon(shfi.hIcon);
 					Win32.DestroyIcon(shfi.iIcon);
@@ -1469,7 +1469,7 @@ public class QuickLaunchPlugin :
 				rootDirs = new object[1];
 				rootDirs[0] = rootDir;
 				dirViews = new int[1];
-				dirViews[0] = (int) displayList;
+				dirViews[0] = displayList;
 				rootIdx = 0;
 				displayStyle = displayList;
 				if (!rootDir.EndsWith("\\")){
