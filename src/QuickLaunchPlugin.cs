@@ -549,8 +549,7 @@ public class QuickLaunchPlugin :
 			// height.
 			if (displaySite.display_state ==
 				GoogleDesktopDisplayTileDisplayState.GoogleDesktopDisplayTileDisplayStatePoppedOut){
-				Rectangle Resolution = Screen.PrimaryScreen.Bounds;
-				maxHeight = Resolution.Height;
+				maxHeight = Screen.PrimaryScreen.Bounds.Height;
 			}else{
 				maxHeight = window_height;
 			}
@@ -644,8 +643,7 @@ public class QuickLaunchPlugin :
 			//AB HIER = RENDER
 			numberDisplayed = 0;
 
-			Object[] obj = new Object[]{"TotalItems for display is: ", totalNumberOfItems, " while displayable are: ", numberDisplayable };
-			Log.Debug( String.Concat (obj));
+			Log.Debug("TotalItems for display is: " + totalNumberOfItems + " while displayable are: " + numberDisplayable);
 			// The 20-pixel navigation row appears only away from the root, on a later page, or
 			// when the folder holds more than one page. Each of its three items resets yPos to 0
 			// so they share row 0, and the last one leaves yPos at 20 so content starts below it.
