@@ -661,10 +661,10 @@ public class QuickLaunchPlugin :
 					helper = item;
 
 					yPos = 0;
-					Rectangle position2 = getDisplayRect(true);
+					Rectangle position = getDisplayRect(true);
 					// 40 pixels are kept free on the right for the two 20-pixel back and more
 					// buttons placed at width-40 and width-20.
-					item.SetRect(position2.X, position2.Y, position2.Width - 40, position2.Height);
+					item.SetRect(position.X, position.Y, position.Width - 40, position.Height);
 					specialInterface.AddContentItem (item, options);
 					helper.heading = lang.plugin_parent;
 					helper.tooltip = lang.plugin_parent;
@@ -690,8 +690,8 @@ public class QuickLaunchPlugin :
 					helper = item;
 
 					yPos = 0;
-					Rectangle position2 = getDisplayRect(true);
-					item.SetRect(position2.X, position2.Y, position2.Width - 40, position2.Height);
+					Rectangle position = getDisplayRect(true);
+					item.SetRect(position.X, position.Y, position.Width - 40, position.Height);
 					specialInterface.AddContentItem (item, options);
 					helper.heading = "";
 					helper.tooltip = "";
@@ -717,8 +717,8 @@ public class QuickLaunchPlugin :
 					helper = item;
 
 					yPos = 0;
-					Rectangle position3 = getDisplayRect(true);
-					item.SetRect(position3.Width -40 , position3.Y, 20, position3.Height);
+					Rectangle position = getDisplayRect(true);
+					item.SetRect(position.Width -40 , position.Y, 20, position.Height);
 					specialInterface.AddContentItem (item, options);
 					// füllt von hinten nach vorn
 					int tempCnt = 0;
@@ -764,8 +764,8 @@ public class QuickLaunchPlugin :
 					helper = item;
 
 					yPos = 0;
-					Rectangle position4 = getDisplayRect(true);
-					item.SetRect(position4.Width -40, position4.Y, 20, position4.Height);
+					Rectangle position = getDisplayRect(true);
+					item.SetRect(position.Width -40, position.Y, 20, position.Height);
 					specialInterface.AddContentItem (item, options);
 					helper.heading = "";
 					helper.tooltip = "";
@@ -793,8 +793,8 @@ public class QuickLaunchPlugin :
 					helper = item;
 
 					yPos = 0;
-					Rectangle position5 = getDisplayRect(true);
-					item.SetRect(position5.Width -20, position5.Y, 20, position5.Height);
+					Rectangle position = getDisplayRect(true);
+					item.SetRect(position.Width -20, position.Y, 20, position.Height);
 					specialInterface.AddContentItem (item, options);
 					helper.heading = "";
 					helper.tooltip = lang.plugin_moretip;
@@ -819,8 +819,8 @@ public class QuickLaunchPlugin :
 					helper = item;
 
 					yPos = 0;
-					Rectangle position6 = getDisplayRect(true);
-					item.SetRect(position6.Width -20, position6.Y, 20, position6.Height);
+					Rectangle position = getDisplayRect(true);
+					item.SetRect(position.Width -20, position.Y, 20, position.Height);
 					specialInterface.AddContentItem (item, options);
 					helper.heading = "";
 					helper.tooltip = "";
