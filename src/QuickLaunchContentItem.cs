@@ -770,7 +770,7 @@ namespace QuickLaunchSidebarPanel
 						  {
 						  ((DirectoryInfo)fi).MoveTo(((DirectoryInfo)fi).Parent.FullName + "\\" + ibox.Input);
 						  }else if (fi is FileInfo) {
-						  ((FileInfo)fi).MoveTo(((FileInfo)fi).DirectoryName + "\\" + ibox.Input + ((FileInfo)fi).Extension);
+						  ((FileInfo)fi).MoveTo(((FileInfo)fi).DirectoryName + "\\" + ibox.Input + fi.Extension);
 						  }
 						  }
 
